@@ -45,7 +45,7 @@ namespace Lorvator.Services
         /// When owner equals this ID, no application holds the host and the service runs its own
         /// tray session.
         /// </summary>
-        static Guid ServiceID = new Guid("{A151AB6D-59F9-4cf8-8EAA-C279E3BBE865}");
+        public static Guid ServiceID = new Guid("{A151AB6D-59F9-4cf8-8EAA-C279E3BBE865}");
         /// <summary>
         /// This is the seat limit used until SetCollaborationLimit finds a licensed tier.
         /// </summary>
@@ -724,7 +724,8 @@ namespace Lorvator.Services
             if (presentationSettings.SessionSettings.ParticipantListType == ParticipantListType.ImportedList
                 && presentationSettings.SessionSettings.ParticipantList != null)
             {
-                player.Student_Class = presentationSettings.SessionSettings.ParticipantList;
+                if (player != null)
+                    player.Student_Class = presentationSettings.SessionSettings.ParticipantList;
             }
             else
             {
@@ -1789,7 +1790,12 @@ namespace Lorvator.Services
 
         public void UpdateQuestionSimpleAnswer(Guid applicationID, string Answer)
         {
+            if (owner != applicationID || player == null || player.CurrentQuestion == null)
+                return;
 
+            player.CurrentQuestion.Answer = Answer;
+            player.CurrentQuestion.AdvancedAnswer = AdvancedAnswerFactory.Create(player.CurrentQuestion.Type, Answer);
+            player.CurrentQuestion.AdvancedAnswer.SinglePointValue = player.CurrentQuestion.Points;
         }
 
         public void ShowGame(Guid applicationID, bool visible)
@@ -2229,9 +2235,23 @@ namespace Lorvator.Services
             }
         }
 
+        /// <summary>
+        /// The element's attributes QuestionID, SlideNumber, Type (a QuestionType name) and Answer
+        /// fill the question, and its text is the question text. A missing attribute leaves the
+        /// default.
+        /// </summary>
         private Question QuestionFromFileDrop(XmlNode node)
         {
-            Question q = null;
+            Question q = new Question();
+            q.QuestionText = node.InnerText;
+            if (node.Attributes["QuestionID"] != null)
+                q.QuestionID = int.Parse(node.Attributes["QuestionID"].Value);
+            if (node.Attributes["SlideNumber"] != null)
+                q.SlideNumber = int.Parse(node.Attributes["SlideNumber"].Value);
+            if (node.Attributes["Type"] != null)
+                q.Type = (QuestionType)Enum.Parse(typeof(QuestionType), node.Attributes["Type"].Value);
+            if (node.Attributes["Answer"] != null)
+                q.Answer = node.Attributes["Answer"].Value;
             return q;
         }
 
