@@ -55,7 +55,7 @@ namespace Lorvator.Services
 
         public event EventHandler ServiceStateChanged;
 
-        List<ILorvatorServiceCallback> m_Callbacks = new List<ILorvatorServiceCallback>();
+        HashSet<ILorvatorServiceCallback> m_Callbacks = new HashSet<ILorvatorServiceCallback>(new SessionComparer());
 
         private ServiceAccessMode serviceMode;
         private PresentationPlayer player;
@@ -204,9 +204,36 @@ namespace Lorvator.Services
         /// </summary>
         public void Subscribe()
         {
-           ILorvatorServiceCallback callback = OperationContext.Current.GetCallbackChannel<ILorvatorServiceCallback>();
+           ILorvatorServiceCallback callback = CurrentCallback();
             if (!m_Callbacks.Contains(callback))
                 m_Callbacks.Add(callback);
+        }
+
+        /// <summary>
+        /// The calling session's callback channel. Mono hands out a new proxy for it on every call,
+        /// so the one already kept for the same session is returned.
+        /// </summary>
+        private ILorvatorServiceCallback CurrentCallback()
+        {
+            ILorvatorServiceCallback callback = OperationContext.Current.GetCallbackChannel<ILorvatorServiceCallback>();
+            return m_Callbacks.Concat(new[] { ownerCallback }).FirstOrDefault(c => m_Callbacks.Comparer.Equals(c, callback)) ?? callback;
+        }
+
+        /// <summary>
+        /// Callback channels are the same when their sessions are: Mono's channel proxies do not
+        /// compare equal, not even to themselves.
+        /// </summary>
+        private class SessionComparer : IEqualityComparer<ILorvatorServiceCallback>
+        {
+            public bool Equals(ILorvatorServiceCallback x, ILorvatorServiceCallback y)
+            {
+                return x != null && y != null && ((IContextChannel)x).SessionId == ((IContextChannel)y).SessionId;
+            }
+
+            public int GetHashCode(ILorvatorServiceCallback callback)
+            {
+                return ((IContextChannel)callback).SessionId.GetHashCode();
+            }
         }
 
         /// <summary>
@@ -217,7 +244,7 @@ namespace Lorvator.Services
         {
             if (OperationContext.Current != null)
             {
-                ILorvatorServiceCallback callback = OperationContext.Current.GetCallbackChannel<ILorvatorServiceCallback>();
+                ILorvatorServiceCallback callback = CurrentCallback();
                 if (m_Callbacks.Contains(callback))
                     m_Callbacks.Remove(callback);
             }            
@@ -265,7 +292,7 @@ namespace Lorvator.Services
                     // if we are trying to host the service from the same process
                     if (OperationContext.Current != null)
                     {
-                        ownerCallback = OperationContext.Current.GetCallbackChannel<ILorvatorServiceCallback>();
+                        ownerCallback = CurrentCallback();
                     }
                 }
                 catch (Exception)

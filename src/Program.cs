@@ -30,8 +30,22 @@ namespace Lorvator.Services
             service.FileDropStart();
             service.StartPresentation(LorvatorService.ServiceID, null);
 
-            NotifyIcon trayIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = service.StatusToolTip, Visible = true };
-            service.ServiceStateChanged += (sender, e) => trayIcon.Text = service.StatusToolTip;
+            // A tray icon's text holds 63 characters, so the whole status also shows as its balloon
+            // on a click.
+            NotifyIcon trayIcon = new NotifyIcon { Icon = SystemIcons.Application, BalloonTipTitle = "Lorvator Tray", Visible = true };
+            EventHandler refreshToolTip = (sender, e) =>
+            {
+                string toolTip = service.StatusToolTip ?? string.Empty;
+                trayIcon.Text = toolTip.Length > 63 ? toolTip.Substring(0, 63) : toolTip;
+                trayIcon.BalloonTipText = toolTip;
+            };
+            refreshToolTip(null, EventArgs.Empty);
+            service.ServiceStateChanged += refreshToolTip;
+            trayIcon.MouseClick += (sender, e) =>
+            {
+                if (e.Button == MouseButtons.Left && trayIcon.BalloonTipText.Length > 0)
+                    trayIcon.ShowBalloonTip(5000);
+            };
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Opening += (sender, e) => service.TrayMenuOpening();
             menu.Closed += (sender, e) => service.TrayMenuClosed();
