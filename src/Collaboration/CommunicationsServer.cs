@@ -122,12 +122,15 @@ namespace Lorvator.Collaboration
 
         /// <summary>
         /// questionList is the element EventDataHelper builds; GotoQuestion serves the questions
-        /// of presentation.
+        /// of presentation. A new presentation takes new logins: the clients of the last one are
+        /// dropped.
         /// </summary>
         public void StartPresentation(PresentationSettings settings, BasePresentation presentation, XElement questionList, string application, Guid owner)
         {
             lock (sync)
             {
+                clients.Clear();
+                clientLoginsDisabled = false;
                 this.settings = settings;
                 this.presentation = presentation;
                 this.questionList = questionList == null ? null : questionList.ToString(SaveOptions.DisableFormatting);

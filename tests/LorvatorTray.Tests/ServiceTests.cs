@@ -42,8 +42,10 @@ namespace Lorvator.Tests
 
         public static ILorvatorService Connect(Callback callback)
         {
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            return new DuplexChannelFactory<ILorvatorService>(new InstanceContext(callback), binding, TrayFixture.Soap).CreateChannel();
+            // Opened at once: Mono's listener waits for one connection's preamble before it reads the next.
+            ILorvatorService channel = new DuplexChannelFactory<ILorvatorService>(new InstanceContext(callback), new NetTcpBinding(SecurityMode.None), TrayFixture.Soap).CreateChannel();
+            ((ICommunicationObject)channel).Open();
+            return channel;
         }
 
         [Fact]
