@@ -1,6 +1,10 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Drawing;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.Windows.Forms;
 
 namespace Lorvator.Services
@@ -25,6 +29,7 @@ namespace Lorvator.Services
         {
             LorvatorService service = new LorvatorService();
             ServiceHost host = new ServiceHost(service);
+            host.Description.Behaviors.Add(new UiThreadBehavior());
             host.Open();
             service.TrayStarted = true;
             service.FileDropStart();
@@ -58,6 +63,82 @@ namespace Lorvator.Services
             });
             trayIcon.ContextMenuStrip = menu;
             return service;
+        }
+    }
+
+    /// <summary>
+    /// Runs every service operation on the thread that opens the host, as WCF does for a host
+    /// opened on a UI thread (UseSynchronizationContext). Mono's WCF leaves operations on pool
+    /// threads, where the player's windows would have no message loop.
+    /// </summary>
+    internal class UiThreadBehavior : IServiceBehavior
+    {
+        private readonly Control ui = new Control();
+
+        public UiThreadBehavior()
+        {
+            ui.CreateControl();
+        }
+
+        public void ApplyDispatchBehavior(ServiceDescription description, ServiceHostBase host)
+        {
+            foreach (ChannelDispatcher channelDispatcher in host.ChannelDispatchers)
+                foreach (EndpointDispatcher endpoint in channelDispatcher.Endpoints)
+                    foreach (DispatchOperation operation in endpoint.DispatchRuntime.Operations)
+                        operation.Invoker = new UiThreadInvoker(operation.Invoker, ui);
+        }
+
+        public void AddBindingParameters(ServiceDescription description, ServiceHostBase host, Collection<ServiceEndpoint> endpoints, BindingParameterCollection parameters)
+        {
+        }
+
+        public void Validate(ServiceDescription description, ServiceHostBase host)
+        {
+        }
+
+        private class UiThreadInvoker : IOperationInvoker
+        {
+            private readonly IOperationInvoker invoker;
+            private readonly Control ui;
+
+            public UiThreadInvoker(IOperationInvoker invoker, Control ui)
+            {
+                this.invoker = invoker;
+                this.ui = ui;
+            }
+
+            public bool IsSynchronous
+            {
+                get { return true; }
+            }
+
+            public object[] AllocateInputs()
+            {
+                return invoker.AllocateInputs();
+            }
+
+            public object Invoke(object instance, object[] inputs, out object[] outputs)
+            {
+                object[] results = null;
+                OperationContext context = OperationContext.Current;
+                object result = ui.Invoke((Func<object>)(() =>
+                {
+                    using (new OperationContextScope(context))
+                        return invoker.Invoke(instance, inputs, out results);
+                }));
+                outputs = results;
+                return result;
+            }
+
+            public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
+            {
+                throw new NotSupportedException();
+            }
+
+            public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
+            {
+                throw new NotSupportedException();
+            }
         }
     }
 }

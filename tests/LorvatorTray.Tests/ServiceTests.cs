@@ -54,6 +54,7 @@ namespace Lorvator.Tests
             Callback callback = new Callback();
             ILorvatorService soap = Connect(callback);
             soap.Subscribe();
+            soap.IsTrayStarted();
             Ui(() => Service.StartPresentation(App, new PresentationSettings()));
             Ui(() => Service.StopPresentation(App));
             WaitFor(() => callback.Of<PresentationEventArgs>().Count == 2);
