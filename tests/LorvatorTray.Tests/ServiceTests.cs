@@ -124,6 +124,8 @@ namespace Lorvator.Tests
             Assert.Contains("<PresentationState>Posing Normal</PresentationState>", status);
             Assert.Contains("<SessionID>9</SessionID>", status);
             Assert.Contains(">4<", Http("GET", TrayFixture.Rest + "QuestionAlreadyRecorded_REST?" + app + "&questionID=1"));
+            Http("GET", TrayFixture.Rest + "HideToolbars_REST?" + app + "&lorvatorBar=true&pickform=true");
+            Assert.False(Ui(() => Player.LorvatorToolbar.Visible || Player.LorvatorToolbar.InvokeRequired));
             Assert.Contains("Which?", Http("GET", TrayFixture.Rest + "GetLatestData_REST?" + app));
             Http("POST", TrayFixture.Rest + "StopQuestion_REST?" + app, "<StopQuestion_REST xmlns=\"http://lorvator.com\"/>");
             Assert.Contains("Idle Normal", Http("GET", TrayFixture.Rest + "GetPresentationStatus_REST"));

@@ -116,6 +116,7 @@ namespace Lorvator.Tests
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
+            request.Timeout = 20000;
             if (method == "POST")
             {
                 request.ContentType = "application/xml";
