@@ -22,6 +22,12 @@ namespace Lorvator.Data
     {
         public Question()
         {
+            SetDefaults(default(StreamingContext));
+        }
+
+        [OnDeserializing]
+        private void SetDefaults(StreamingContext context)
+        {
             Points = 1;
         }
 

@@ -120,6 +120,7 @@ namespace Lorvator.Tests
             Http("POST", TrayFixture.Rest + "PoseQuestion_REST?" + app,
                 Body("PoseQuestion_REST", "q", "<a:Answer>B</a:Answer><a:QuestionID>1</a:QuestionID><a:QuestionText>Which?</a:QuestionText><a:SlideNumber>4</a:SlideNumber>"));
 
+            Assert.Equal(1, Player.CurrentQuestion.AdvancedAnswer.SinglePointValue);
             string status = Http("GET", TrayFixture.Rest + "GetPresentationStatus_REST");
             Assert.Contains("<PresentationState>Posing Normal</PresentationState>", status);
             Assert.Contains("<SessionID>9</SessionID>", status);
