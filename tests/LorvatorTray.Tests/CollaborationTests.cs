@@ -85,10 +85,11 @@ namespace Lorvator.Tests
             Assert.Equal("false,nil", Submit(token, "T"));
 
             Ui(() => Service.PoseQuestion(App, Q(1, QuestionType.TrueFalse, "T")));
-            Assert.Equal("true,false", Submit(token, "F"));
+            Ui(() => Service.UpdateQuestionSimpleAnswer(App, "F"));
+            Assert.Equal("true,true", Submit(token, "F"));
             Assert.Equal("false,nil", Submit(token, "T"));
             Assert.Equal("F", Service.GetLatestData(App).FindParticipant("p").Answers[1]);
-            Assert.Equal("true,true", Submit(Login("q"), "true"));
+            Assert.Equal("true,false", Submit(Login("q"), "true"));
 
             Ui(() => Service.StartTimer(App, 1));
             WaitFor(() => Status(token)["QuestionPaused"] == "true");
