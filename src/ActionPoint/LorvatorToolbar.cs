@@ -41,7 +41,7 @@ namespace Lorvator.ActionPoint
             countdown.Elapsed += Countdown_Elapsed;
         }
 
-        public void RaiseToolBarEvent(LorvatorToolBarButton button)
+        private void RaiseToolBarEvent(LorvatorToolBarButton button)
         {
             if (LorvatorToolBarEvent != null)
                 LorvatorToolBarEvent(this, new LorvatorToolBarEventArgs { Button = button });
