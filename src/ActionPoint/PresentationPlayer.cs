@@ -287,6 +287,20 @@ namespace Lorvator.ActionPoint
         }
 
         /// <summary>
+        /// What responses to q are judged against: its AdvancedAnswer, else one made from its simple
+        /// answer, else null.
+        /// </summary>
+        private static AdvancedAnswer AnswerOf(Question q)
+        {
+            return q.AdvancedAnswer ?? (q.HasAnswer ? CreateAnswer(q) : null);
+        }
+
+        private static int NextQuestionID(IEnumerable<Question> questions)
+        {
+            return questions.Select(q => q.QuestionID).DefaultIfEmpty(0).Max() + 1;
+        }
+
+        /// <summary>
         /// The slide number of the question with this ID when it was posed before, else 0.
         /// </summary>
         public int QuestionAlreadyRecorded(int questionID)
@@ -323,7 +337,7 @@ namespace Lorvator.ActionPoint
             Question q = new Question { Type = type, Image = image, QuestionText = text, Answer = answer };
             if (TreatSpontaneousQuestionsAsNormal && CurrentPresentation is BasePresentation)
             {
-                q.QuestionID = CurrentPresentation.Questions.Select(r => r.QuestionID).DefaultIfEmpty(0).Max() + 1;
+                q.QuestionID = NextQuestionID(CurrentPresentation.Questions);
                 ((BasePresentation)CurrentPresentation).AddQuestion(q);
             }
             else
@@ -353,7 +367,7 @@ namespace Lorvator.ActionPoint
             foreach (Question q in Student_Class.SpontaneousQuestions)
             {
                 int number = q.SpontaneousQuestionNumber;
-                q.QuestionID = Student_Class.Questions.Select(r => r.QuestionID).DefaultIfEmpty(0).Max() + 1;
+                q.QuestionID = NextQuestionID(Student_Class.Questions);
                 q.IsSpontaneousQuestion = false;
                 Student_Class.Questions.Add(q);
                 foreach (Participant p in Student_Class.Participants)
@@ -397,7 +411,7 @@ namespace Lorvator.ActionPoint
         /// </summary>
         private void ScorePoints(Question q)
         {
-            AdvancedAnswer answer = q.AdvancedAnswer ?? (q.HasAnswer ? CreateAnswer(q) : null);
+            AdvancedAnswer answer = AnswerOf(q);
             if (q.IsSpontaneousQuestion || answer == null)
                 return;
             foreach (Participant p in Student_Class.Participants)
@@ -720,7 +734,7 @@ namespace Lorvator.ActionPoint
             if (!Student_Class.Questions.Contains(q) && !q.IsSpontaneousQuestion)
                 Student_Class.Questions.Add(q);
             response.Accepted = true;
-            AdvancedAnswer answer = q.AdvancedAnswer ?? (q.HasAnswer ? CreateAnswer(q) : null);
+            AdvancedAnswer answer = AnswerOf(q);
             if (session.UseFeedback && answer != null)
                 response.Correct = answer.IsCorrect(clientAnswer.Answer);
             UpdateToolbarStatus();
