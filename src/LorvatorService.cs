@@ -891,14 +891,26 @@ namespace Lorvator.Services
         /// </summary>
         void player_PresentationEvent(object sender, PresentationEventArgs e)
         {
-            // always send event to ie4 plugin if subscribed
-            if (ownerCallback != null)
-                ownerCallback.OnPresentationEvent(e);
+            // always send event to ie4 plugin if subscribed; failures on a channel are ignored
+            try
+            {
+                if (ownerCallback != null)
+                    ownerCallback.OnPresentationEvent(e);
+            }
+            catch (Exception)
+            {
+            }
 
             foreach (ILorvatorServiceCallback callback in m_Callbacks)
             {
-                if (callback != ownerCallback)
-                    callback.OnPresentationEvent(e);
+                try
+                {
+                    if (callback != ownerCallback)
+                        callback.OnPresentationEvent(e);
+                }
+                catch (Exception)
+                {
+                }
             }
 
             // In a tray session, a user-initiated stop immediately restarts a fresh tray session
@@ -1186,21 +1198,27 @@ namespace Lorvator.Services
                 if (q.Type != QuestionType.IF_Comment)
                     count++;
             }
+            // Answers only move onto an ID already moved off: the walk is from the end when IDs grow
+            // (an insert, a comment made a question), from the start when they shrink (a question
+            // made a comment, seen as the last question's ID past the count).
+            Question last = presentation.Questions.LastOrDefault(q => q.Type != QuestionType.IF_Comment);
+            bool shrinking = last != null && last.QuestionID > count;
+            int next = shrinking ? 1 : count;
             // step through all the questions and assign them an appropriate QuestionID
-            for (int i = presentation.Questions.Count - 1; i >= 0; i--)
+            for (int n = 0; n < presentation.Questions.Count; n++)
             {
-                Question question = presentation.Questions[i];
+                Question question = presentation.Questions[shrinking ? n : presentation.Questions.Count - 1 - n];
                 {
                     int desiredID = 0;
                     if (question.Type != QuestionType.IF_Comment)
-                        desiredID = count;
+                        desiredID = next;
                     if (question.QuestionID != desiredID)
                     {
                         player.Student_Class.ReplaceQuestionIDInAnswers(question.QuestionID, desiredID); // DE21470
                         question.QuestionID = desiredID;
                     }
                     if (question.Type != QuestionType.IF_Comment)
-                        count--;
+                        next += shrinking ? 1 : -1;
                 }
             }
         }
@@ -2070,10 +2088,16 @@ namespace Lorvator.Services
         /// </summary>
         private void HandleAnnotationReceived(CollaborationEventArgs e)
         {
-            // always send event to ie4 plugin if subscribed
+            // always send event to ie4 plugin if subscribed; failures on a channel are ignored
             if (ownerCallback != null)
             {
-                ownerCallback.OnCollaborationEvent(e);
+                try
+                {
+                    ownerCallback.OnCollaborationEvent(e);
+                }
+                catch (Exception)
+                {
+                }
 
                 if (player.AutomaticScreenShotsEnabled)
                 {
@@ -2083,8 +2107,14 @@ namespace Lorvator.Services
 
             foreach (ILorvatorServiceCallback callback in m_Callbacks)
             {
-                if (callback != ownerCallback)
-                    callback.OnCollaborationEvent(e);
+                try
+                {
+                    if (callback != ownerCallback)
+                        callback.OnCollaborationEvent(e);
+                }
+                catch (Exception)
+                {
+                }
             }
 
         }
@@ -2153,6 +2183,9 @@ namespace Lorvator.Services
 
                 // We look at only created files... since they should be deleted o.w.
                 watcher.Created += new FileSystemEventHandler(OnFileSystemEvent);
+
+                // Commands run on the UI thread, as every other way in does
+                watcher.SynchronizingObject = mainThreadControl;
 
                 //begin watching
                 watcher.EnableRaisingEvents = true;

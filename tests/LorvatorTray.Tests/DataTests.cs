@@ -112,6 +112,17 @@ namespace Lorvator.Tests
         }
 
         [Fact]
+        public void AQuestionMadeACommentLeavesTheNextAnswersWithTheirQuestions()
+        {
+            Participant p = Answered("p1", new Dictionary<int, string> { { 1, "T" }, { 2, "F" }, { 3, "T" } });
+            Ui(() => Service.StartPresentationSelfPaced(App, Settings(PresentationType.Normal, p), new List<BasePresentation> { Presentation(Q(1), Q(2), Q(3)) }));
+
+            Ui(() => Service.UpdateQuestion(App, Q(0, QuestionType.IF_Comment), 0));
+            Assert.Equal("0,1,2", string.Join(",", Player.CurrentPresentation.Questions.Select(q => q.QuestionID)));
+            Assert.Equal("1=F,2=T", string.Join(",", p.Answers.OrderBy(a => a.Key).Select(a => a.Key + "=" + a.Value)));
+        }
+
+        [Fact]
         public void EachQuestionTypeJudgesResponsesInItsOwnWay()
         {
             AdvancedAnswer multiple = AdvancedAnswerFactory.Create(QuestionType.MultipleChoice, "c, A");

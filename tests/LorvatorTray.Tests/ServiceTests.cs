@@ -67,6 +67,28 @@ namespace Lorvator.Tests
             Thread.Sleep(500);
             Assert.Equal("Start,Stop", string.Join(",", callback.Of<PresentationEventArgs>().Select(e => e.Command)));
         }
+
+        [Fact]
+        public void ASubscriberGoneWithoutUnsubscribingIsSkipped()
+        {
+            ILorvatorService gone = Connect(new Callback());
+            gone.Subscribe();
+            gone.IsTrayStarted();
+            ((ICommunicationObject)gone).Abort();
+            Callback live = new Callback();
+            ILorvatorService soap = Connect(live);
+            soap.Subscribe();
+            soap.IsTrayStarted();
+            Thread.Sleep(500);
+
+            Ui(() => Service.ReleaseHost(App));
+            WaitFor(() => live.Of<PresentationEventArgs>().Any(e => e.Command == PresentationCommand.Start));
+            Guid other = Guid.NewGuid();
+            Assert.Equal(ServiceState.Exclusive, Ui(() => Service.RequestHost(other, Me, ServiceAccessMode.Exclusive)));
+            Ui(() => Service.ReleaseHost(other));
+            soap.Unsubscribe();
+            Assert.Equal(ServiceState.Exclusive, Ui(() => Service.RequestHost(App, Me, ServiceAccessMode.Exclusive)));
+        }
     }
 
     public class HostTests : TrayTest
@@ -162,8 +184,10 @@ namespace Lorvator.Tests
         public void CommandFilesRunTheirCommandsAndABadOneDoesNothing()
         {
             string app = "ApplicationID=\"" + App + "\"";
+            Lorvator.ActionPoint.LorvatorToolbar traySessionToolbar = Player.LorvatorToolbar;
             Drop("RequestHost", app, Me);
             Assert.Equal(ServiceState.ExclusiveAllowSpontaneous, Service.GetState(App));
+            Assert.False(Ui(() => traySessionToolbar.Visible));
             Ui(() => Service.StartPresentation(App, new PresentationSettings()));
 
             Drop("PoseQuestion", app + " QuestionID=\"2\" SlideNumber=\"5\" Type=\"TrueFalse\" Answer=\"T\"", "Is the sky blue?");
