@@ -174,8 +174,7 @@ namespace Lorvator.Tests
         private static void Drop(string xml)
         {
             string path = Path.Combine(Folder, "LorvatorCommand.tray");
-            File.WriteAllText(path + ".tmp", xml);
-            File.Move(path + ".tmp", path);
+            File.WriteAllText(path, xml);
             WaitFor(() => !File.Exists(path));
             Thread.Sleep(300);
         }
