@@ -55,6 +55,8 @@ namespace Lorvator.Services
 
         public event EventHandler ServiceStateChanged;
 
+        // Subscribers change on the UI thread while collaboration events, on the collaboration
+        // server's threads, send to them, so both sides hold the set's lock.
         HashSet<ILorvatorServiceCallback> m_Callbacks = new HashSet<ILorvatorServiceCallback>(new SessionComparer());
 
         private ServiceAccessMode serviceMode;
@@ -204,9 +206,12 @@ namespace Lorvator.Services
         /// </summary>
         public void Subscribe()
         {
-           ILorvatorServiceCallback callback = CurrentCallback();
-            if (!m_Callbacks.Contains(callback))
-                m_Callbacks.Add(callback);
+            lock (m_Callbacks)
+            {
+                ILorvatorServiceCallback callback = CurrentCallback();
+                if (!m_Callbacks.Contains(callback))
+                    m_Callbacks.Add(callback);
+            }
         }
 
         /// <summary>
@@ -244,9 +249,12 @@ namespace Lorvator.Services
         {
             if (OperationContext.Current != null)
             {
-                ILorvatorServiceCallback callback = CurrentCallback();
-                if (m_Callbacks.Contains(callback))
-                    m_Callbacks.Remove(callback);
+                lock (m_Callbacks)
+                {
+                    ILorvatorServiceCallback callback = CurrentCallback();
+                    if (m_Callbacks.Contains(callback))
+                        m_Callbacks.Remove(callback);
+                }
             }            
         }
 
@@ -490,6 +498,8 @@ namespace Lorvator.Services
             if (owner != applicationID)
                 return;
 
+            settings = settings ?? PresentationSettings.FromDefaultFile();
+
             // The collaboration server is created lazily when these settings enable it. It is
             // never stopped here once created.
             if (settings.HardwareSettings.CollaborationEnabled)
@@ -645,6 +655,9 @@ namespace Lorvator.Services
         /// </summary>
         public void StartPresentationSelfPacedFromFiles(Guid applicationID, PresentationSettings settings, List<string> presentationFiles)
         {
+            if (owner != applicationID)
+                return;
+
             ProgressForm progressForm = new Lorvator.ActionPoint.Forms.PopUps.ProgressForm();
             progressForm.ShowCancelButton(false);
             string loadingMesg = string.Empty;
@@ -901,7 +914,10 @@ namespace Lorvator.Services
             {
             }
 
-            foreach (ILorvatorServiceCallback callback in m_Callbacks)
+            ILorvatorServiceCallback[] callbacks;
+            lock (m_Callbacks)
+                callbacks = m_Callbacks.ToArray();
+            foreach (ILorvatorServiceCallback callback in callbacks)
             {
                 try
                 {
@@ -1021,7 +1037,9 @@ namespace Lorvator.Services
 
             // the question in the BasePresentation could have the same QuestionID, but our
             // probable new Clone of this question will not have a valid handle to the ActionPointViewer that is our Powerpoint OLE extension
-            Question question = player.CurrentPresentation.GetQuestion(clientQuestion.QuestionID, clientQuestion.SlideNumber);
+            Question question = null;
+            if (player != null && player.CurrentPresentation != null)
+                question = player.CurrentPresentation.GetQuestion(clientQuestion.QuestionID, clientQuestion.SlideNumber);
 
             bool questionFound = (question != null);
 
@@ -1232,7 +1250,7 @@ namespace Lorvator.Services
             if (owner != applicationID)
                 return;
 
-            if (player.CurrentQuestion != null)
+            if (player != null && player.CurrentQuestion != null)
             {
                 player.CurrentQuestion.AdvancedAnswer = answer;
             }
@@ -1262,11 +1280,11 @@ namespace Lorvator.Services
 
         /// <summary>
         /// Spontaneous questions are allowed for the named owning application, or for anyone when
-        /// the mode is not the enum's default value.
+        /// the mode is not the enum's default value, while there is a player.
         /// </summary>
         public bool PoseSpontaneousQuestion(string applicationName, QuestionType questionType, string answer)
         {
-            if (application == applicationName || serviceMode != default(ServiceAccessMode))
+            if (player != null && (application == applicationName || serviceMode != default(ServiceAccessMode)))
             {
                 player.AskSpontaneousSurveyQuestion(questionType, null, string.Empty, answer);
                 return (true);
@@ -1282,7 +1300,7 @@ namespace Lorvator.Services
 
         public bool PoseSpontaneousQuestion(string applicationName, Question q)
         {
-            if (application == applicationName || serviceMode != default(ServiceAccessMode))
+            if (player != null && (application == applicationName || serviceMode != default(ServiceAccessMode)))
             {
                 player.AskSpontaneousSurveyQuestion(q.Type, q.Image, q.QuestionText, q.Answer);
                 return (true);
@@ -1482,19 +1500,25 @@ namespace Lorvator.Services
 
         public ParticipantList GetLatestData(Guid applicationID)
         {
-            if (owner != applicationID)
+            if (owner != applicationID || player == null)
                 return null;
             return (player.Student_Class);
         }
 
         public void ShowChart(Guid applicationID, bool visible)
         {
-            player.ShowFlashGraph();
+            if (owner != applicationID || player == null)
+                return;
+
+            if (visible)
+                player.ShowFlashGraph();
+            else
+                player.HideFlashGraph();
         }
 
         public void OnToolbarEvent(Guid applicationID, LorvatorToolBarEventArgs e)
         {
-            if (owner != applicationID)
+            if (owner != applicationID || player == null)
                 return;
 
             player.LorvatorToolbar_LorvatorToolBarEvent(this, e);
@@ -1753,7 +1777,10 @@ namespace Lorvator.Services
             {
                 return;
             }
-            player.DoingFlashNext = value;
+            if (player != null)
+            {
+                player.DoingFlashNext = value;
+            }
         }
 
         public bool GetDoingFlashNext(Guid applicationID)
@@ -1806,7 +1833,7 @@ namespace Lorvator.Services
         /// <summary>
         /// The timer stops while checking, so ticks never overlap. If neither the process name nor
         /// its ".vshost" variant is running, the host is released on the main thread and polling
-        /// ends. Otherwise polling resumes.
+        /// ends once the release is done. Otherwise polling resumes.
         /// </summary>
         private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -1825,6 +1852,10 @@ namespace Lorvator.Services
                     mainThreadControl.Invoke((MethodInvoker)delegate
                     {
                         ReleaseHost(owner);
+                        // A release turned away during a host change leaves the owner, who is
+                        // still watched.
+                        if (owner != ServiceID)
+                            timer.Start();
                     });
                     return;
                 }
@@ -1850,7 +1881,10 @@ namespace Lorvator.Services
 
             try
             {
-                player.ShowFlashGame();
+                if (visible)
+                    player.ShowFlashGame();
+                else
+                    player.HideFlashGraph();
             }
             catch (Exception e)
             {
@@ -1861,6 +1895,9 @@ namespace Lorvator.Services
 
         public void PickParticipant(Guid applicationID, string participantID)
         {
+            if (owner != applicationID || player == null)
+                return;
+
             player.PickStudent();
         }
 
@@ -2099,13 +2136,16 @@ namespace Lorvator.Services
                 {
                 }
 
-                if (player.AutomaticScreenShotsEnabled)
+                if (player != null && player.AutomaticScreenShotsEnabled)
                 {
                     player.TakeAutomaticScreenShot();
                 }
             }
 
-            foreach (ILorvatorServiceCallback callback in m_Callbacks)
+            ILorvatorServiceCallback[] callbacks;
+            lock (m_Callbacks)
+                callbacks = m_Callbacks.ToArray();
+            foreach (ILorvatorServiceCallback callback in callbacks)
             {
                 try
                 {

@@ -482,6 +482,15 @@ namespace Lorvator.ActionPoint
         }
 
         /// <summary>
+        /// Hides the chart window, which the game shares.
+        /// </summary>
+        public void HideFlashGraph()
+        {
+            if (chartWindow != null)
+                chartWindow.Hide();
+        }
+
+        /// <summary>
         /// Shows the participants ranked by their points.
         /// </summary>
         public void ShowFlashGame()
@@ -620,8 +629,8 @@ namespace Lorvator.ActionPoint
                 case "FlashGraph":
                     if (bool.Parse(node.InnerText))
                         ShowFlashGraph();
-                    else if (chartWindow != null)
-                        chartWindow.Hide();
+                    else
+                        HideFlashGraph();
                     break;
                 case "StopQuestion":
                     StopQuestion();

@@ -45,7 +45,7 @@ namespace Lorvator.Tests
         }
 
         [Fact]
-        public void SavedPresentationsLoadNumberedForSelfPacedAndTheFilesAreDeleted()
+        public void TheOwnersSavedPresentationsLoadNumberedForSelfPacedAndTheFilesAreDeleted()
         {
             BasePresentation kept = Presentation(Q(4));
             kept.NumberInfoQuestionsInSelfPaced = false;
@@ -59,6 +59,9 @@ namespace Lorvator.Tests
             string notAPresentation = Path.GetTempFileName();
             File.WriteAllText(notAPresentation, "<nothing/>");
             files.Insert(1, notAPresentation);
+
+            Ui(() => Service.StartPresentationSelfPacedFromFiles(Guid.NewGuid(), Settings(PresentationType.SelfPaced), files));
+            Assert.All(files, f => Assert.True(File.Exists(f)));
 
             Ui(() => Service.StartPresentationSelfPacedFromFiles(App, Settings(PresentationType.SelfPaced), files));
 

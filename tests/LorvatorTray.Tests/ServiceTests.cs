@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Threading;
 using System.Xml.Linq;
@@ -103,7 +104,23 @@ namespace Lorvator.Tests
             Ui(() => Service.ReleaseHost(other));
             Assert.Equal(ServiceState.Exclusive, Service.GetState(App));
 
-            Ui(() => Service.ReleaseHost(App));
+            // The tray session that a release starts takes the settings file's imported list.
+            string file = Path.Combine(Lorvator.ActionPoint.ActionPoint.AssemblyDirectory, PresentationSettings.DefaultFileName);
+            PresentationSettings imported = PresentationSettings.FromDefaultFile();
+            imported.SessionSettings.ParticipantListType = ParticipantListType.ImportedList;
+            imported.SessionSettings.ParticipantList = new ParticipantList { Participants = { new Participant { ParticipantID = "ann" } } };
+            File.Copy(file, file + ".shipped", true);
+            try
+            {
+                using (FileStream stream = File.Create(file))
+                    new DataContractSerializer(typeof(PresentationSettings)).WriteObject(stream, imported);
+                Ui(() => Service.ReleaseHost(App));
+            }
+            finally
+            {
+                File.Copy(file + ".shipped", file, true);
+            }
+            Assert.Equal("ann", Player.Student_Class.Participants.Single().ParticipantID);
             Assert.Equal(ServiceState.Available, Service.GetState(other));
             Assert.Equal(PresentationState.Normal | PresentationState.Idle, Service.GetPresentationStatus().PresentationState);
 
