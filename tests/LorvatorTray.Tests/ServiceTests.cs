@@ -76,6 +76,8 @@ namespace Lorvator.Tests
             gone.Subscribe();
             gone.IsTrayStarted();
             ((ICommunicationObject)gone).Abort();
+            // Mono's listener resets or never answers a connection that comes while it takes an abort
+            Thread.Sleep(500);
             Callback live = new Callback();
             ILorvatorService soap = Connect(live);
             soap.Subscribe();
