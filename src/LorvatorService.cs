@@ -225,6 +225,15 @@ namespace Lorvator.Services
         }
 
         /// <summary>
+        /// A copy of the subscribers, taken under the set's lock, to send to outside it.
+        /// </summary>
+        private ILorvatorServiceCallback[] Subscribers()
+        {
+            lock (m_Callbacks)
+                return m_Callbacks.ToArray();
+        }
+
+        /// <summary>
         /// Callback channels are the same when their sessions are: Mono's channel proxies do not
         /// compare equal, not even to themselves.
         /// </summary>
@@ -914,10 +923,7 @@ namespace Lorvator.Services
             {
             }
 
-            ILorvatorServiceCallback[] callbacks;
-            lock (m_Callbacks)
-                callbacks = m_Callbacks.ToArray();
-            foreach (ILorvatorServiceCallback callback in callbacks)
+            foreach (ILorvatorServiceCallback callback in Subscribers())
             {
                 try
                 {
@@ -2142,10 +2148,7 @@ namespace Lorvator.Services
                 }
             }
 
-            ILorvatorServiceCallback[] callbacks;
-            lock (m_Callbacks)
-                callbacks = m_Callbacks.ToArray();
-            foreach (ILorvatorServiceCallback callback in callbacks)
+            foreach (ILorvatorServiceCallback callback in Subscribers())
             {
                 try
                 {
