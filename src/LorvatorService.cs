@@ -297,7 +297,6 @@ namespace Lorvator.Services
             {
                 serviceMode = mode;
                 owner = applicationID;
-                application = applicationName;
                 // The stored name is the bare name without extension, because timer_Elapsed uses
                 // it as a process name. For example, "Viewer.exe" becomes "Viewer".
                 application = Path.ChangeExtension(applicationName, null);
@@ -522,7 +521,7 @@ namespace Lorvator.Services
 
             try
             {
-                presentationSettings = settings ?? PresentationSettings.FromDefaultFile();
+                presentationSettings = settings;
 
                 // With no presentations, a blank one is created so the player always has something
                 // to play.
@@ -669,8 +668,7 @@ namespace Lorvator.Services
 
             ProgressForm progressForm = new Lorvator.ActionPoint.Forms.PopUps.ProgressForm();
             progressForm.ShowCancelButton(false);
-            string loadingMesg = string.Empty;
-            loadingMesg = ReadCsv.SharedLocalizer.GetStringID(962);
+            string loadingMesg = ReadCsv.SharedLocalizer.GetStringID(962);
             // A non-English build that got the English text from the ID lookup falls back to the
             // localized label.
             if (ReadCsv.IsEnglish == false && loadingMesg.StartsWith("Loading presentations") == true)
@@ -736,9 +734,9 @@ namespace Lorvator.Services
         private void FixupQuestionIDsForSelfPaced(List<BasePresentation> presentations)
         {
             int qID;
-            foreach (IPresentation p in presentations)
+            foreach (BasePresentation p in presentations)
             {
-                if (p is BasePresentation && (p as BasePresentation).NumberInfoQuestionsInSelfPaced == false)
+                if (p.NumberInfoQuestionsInSelfPaced == false)
                     continue;
 
                 qID = 0;
@@ -837,8 +835,6 @@ namespace Lorvator.Services
                 // this only blocks the updater, not the user, all the time.
                 if (pActive == true)
                 {
-                    string Session = presentationSettings.SessionSettings.SessionID.ToString();
-
                     // An existing marker is left untouched, so its content reflects whoever
                     // created it first.
                     if (File.Exists(filename) == false)
@@ -998,7 +994,7 @@ namespace Lorvator.Services
                                                                                            player.PresentationSettings.SessionSettings.UseFeedback);
                         }
 
-                        this.collaborationServer.CommunicationsServer.StartPresentation(player.PresentationSettings as PresentationSettings,
+                        this.collaborationServer.CommunicationsServer.StartPresentation(player.PresentationSettings,
                                                                                         player.CurrentPresentation as BasePresentation,
                                                                                         questionList,
                                                                                         application,
@@ -1064,14 +1060,11 @@ namespace Lorvator.Services
             // the question's points. Without an answer it gets an empty one.
             if (question.AdvancedAnswer == null)
             {
-                bool has_answer = question.HasAnswer;
-                string specific_answer = question.Answer;
-
                 if (question.HasAnswer)
                 {
                     // build the AdvancedAnswer
-                    question.AdvancedAnswer = AdvancedAnswerFactory.Create(question.Type, specific_answer);
-                    (question.AdvancedAnswer as AdvancedAnswer).SinglePointValue = question.Points;
+                    question.AdvancedAnswer = AdvancedAnswerFactory.Create(question.Type, question.Answer);
+                    question.AdvancedAnswer.SinglePointValue = question.Points;
                 }
                 else
                 {
@@ -1232,18 +1225,16 @@ namespace Lorvator.Services
             for (int n = 0; n < presentation.Questions.Count; n++)
             {
                 Question question = presentation.Questions[shrinking ? n : presentation.Questions.Count - 1 - n];
+                int desiredID = 0;
+                if (question.Type != QuestionType.IF_Comment)
+                    desiredID = next;
+                if (question.QuestionID != desiredID)
                 {
-                    int desiredID = 0;
-                    if (question.Type != QuestionType.IF_Comment)
-                        desiredID = next;
-                    if (question.QuestionID != desiredID)
-                    {
-                        player.Student_Class.ReplaceQuestionIDInAnswers(question.QuestionID, desiredID); // DE21470
-                        question.QuestionID = desiredID;
-                    }
-                    if (question.Type != QuestionType.IF_Comment)
-                        next += shrinking ? 1 : -1;
+                    player.Student_Class.ReplaceQuestionIDInAnswers(question.QuestionID, desiredID); // DE21470
+                    question.QuestionID = desiredID;
                 }
+                if (question.Type != QuestionType.IF_Comment)
+                    next += shrinking ? 1 : -1;
             }
         }
 
@@ -2197,8 +2188,7 @@ namespace Lorvator.Services
 
             try
             {
-                string file_path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvator");
-                watchPath = file_path;
+                watchPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvator");
 
                 watcher = new FileSystemWatcher();
                 if (!Directory.Exists(watchPath))
